@@ -115,8 +115,8 @@ namespace WF_ProjectSwitch
             SetEnvVariable(EnvVarMediaRoot, MediaRoot);
         }
 
-        // saves the entered url to the project config file.
-        private void SaveUrl()
+        // saves the entered url to the project config file.   if it fails, this shows why and returns false.
+        private bool SaveUrl()
         {
             DoohadUrl = tbUrl.Text;
 
@@ -131,9 +131,13 @@ namespace WF_ProjectSwitch
                 url.InnerText = DoohadUrl;
                 ProjectConfigDocument.Save(System.IO.Path.Combine(MediaRoot, ProjectConfigXml));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(this, "The url could not be saved to " + System.IO.Path.Combine(MediaRoot, ProjectConfigXml) + ":\n" + ex.Message);
+                return false;
             }
+
+            return true;
         }
 
         // Attempts to automatically detect the main screen resolution and fill in the logic
@@ -293,8 +297,10 @@ namespace WF_ProjectSwitch
         {
             SaveWindowData();
             SaveMediaRoot();
-            SaveUrl();
-            Application.Current.Shutdown();
+            if (SaveUrl())
+            {
+                Application.Current.Shutdown();
+            }
         }
     }
 }
